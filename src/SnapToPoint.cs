@@ -1,13 +1,9 @@
 using BepInEx;
 using UnityEngine;
-using UnityEngine.UI;
 using System;
-using ModularWorkshop;
 using OtherLoader;
-using OpenScripts2;
 using Random = UnityEngine.Random;
 using HarmonyLib;
-using BepInEx.Configuration;
 using FistVR;
 
 

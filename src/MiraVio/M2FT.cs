@@ -1,13 +1,9 @@
 using BepInEx;
 using UnityEngine;
-using UnityEngine.UI;
 using System;
-using ModularWorkshop;
 using OtherLoader;
-using OpenScripts2;
 using Random = UnityEngine.Random;
 using HarmonyLib;
-using BepInEx.Configuration;
 using FistVR;
 
 namespace MiraVio
@@ -178,7 +174,7 @@ namespace MiraVio
                                 {
                                     if (PreSpray.isPlaying==true)
                                     {
-                                        PreSpray.Play();
+                                        PreSpray.Stop();
                                     }
                                     // Shot keeps the start sound and emitter switch to once per
                                     // burst.

@@ -1,15 +1,11 @@
 using System.Reflection;
 using System.IO;
 using UnityEngine;
-using UnityEngine.UI;
 using BepInEx;
 using HarmonyLib;
-using BepInEx.Configuration;
 using FistVR;
 using OtherLoader;
 
-using ModularWorkshop;
-using OpenScripts2;
 using System.ComponentModel;
 
 namespace DalbeTia.M2FT
@@ -36,7 +32,7 @@ namespace DalbeTia.M2FT
         {
             // Patches are applied before assets are registered, so they are in place before the
             // loaded items appear.
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), "DalbeTia.M2FT"); 
+            new Harmony("DalbeTia.M2FT").PatchAll(Assembly.GetExecutingAssembly()); 
             // Loads the bundle named m2ft from this assembly's folder.
             OtherLoader.OtherLoader.RegisterDirectLoad(BasePath, "DalbeTia.M2FT", "", "", "m2ft", "");
         }
