@@ -31,7 +31,7 @@ namespace Example
 
             Console.WriteLine("== The sprayer, idle (jobs 2, 3, 9, 10)");
             rig = Rig.Build();
-            Step("idle, mixture two selected at start", 1);
+            Step("idle, mixture two selected at start; the reserve fills", 4.2f);
             Console.WriteLine($"tank snapped to the player's back at {rig.Tank.transform.position}");
 
             Console.WriteLine("== Spraying mixture two (jobs 2, 4-8)");
