@@ -77,9 +77,9 @@ namespace UnityEngine
                 if (!b.started)
                 {
                     b.started = true;
-                    Send(b, "Start");
+                    Send(b, "Start", true);
                 }
-                Send(b, message);
+                Send(b, message, true);
             }
         }
 
