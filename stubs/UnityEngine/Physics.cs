@@ -109,20 +109,21 @@ namespace UnityEngine
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
-            var offset = position - WorldCenter;
-            return offset.magnitude <= WorldRadius ? position : WorldCenter + offset.normalized * WorldRadius;
+            Vector3 middle = WorldCenter, offset = position - middle;
+            float r = WorldRadius;
+            return offset.magnitude <= r ? position : middle + offset.normalized * r;
         }
 
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (WorldRadius * 2));
 
         public override bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
-            var offset = ray.origin - WorldCenter;
-            float b = Vector3.Dot(offset, ray.direction), c = offset.sqrMagnitude - WorldRadius * WorldRadius;
+            Vector3 middle = WorldCenter, offset = ray.origin - middle;
+            float r = WorldRadius, b = Vector3.Dot(offset, ray.direction), c = offset.sqrMagnitude - r * r;
             float discriminant = b * b - c;
             if (c < 0 || discriminant < 0) { hit = default; return false; }
             float t = -b - Mathf.Sqrt(discriminant);
-            return Hit(ray, t, ray.GetPoint(t) - WorldCenter, maxDistance, out hit);
+            return Hit(ray, t, ray.GetPoint(t) - middle, maxDistance, out hit);
         }
     }
 
