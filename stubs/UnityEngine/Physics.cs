@@ -173,17 +173,19 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction triggers) =>
             Fill(OverlapSphere(position, radius, layerMask, triggers), results);
 
-        /// <summary>Each collider is approached by steps of its distance from the moving sphere until
-        /// they touch. Colliders that the sphere overlaps at the start are not reported.</summary>
+        /// <summary>Each collider is approached along the path until they touch. The gap to a box or
+        /// sphere is convex along the path, so neither the gap nor the secant through the last two gaps
+        /// steps past the first touch, and a gap that stops shrinking never shrinks again. Colliders
+        /// that the sphere overlaps at the start are not reported.</summary>
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
             direction = direction.normalized;
             foreach (var c in Candidates(layerMask, triggers))
             {
-                float t = 0;
+                float t = 0, lastT = 0, lastGap = float.PositiveInfinity;
                 if ((c.ClosestPoint(origin) - origin).magnitude <= radius) continue;
-                for (int i = 0; i < 64 && t <= maxDistance; i++)
+                while (t <= maxDistance)
                 {
                     var centre = origin + direction * t;
                     var contact = c.ClosestPoint(centre);
@@ -193,7 +195,9 @@ namespace UnityEngine
                         hits.Add(new RaycastHit { point = contact, normal = (centre - contact).normalized, distance = t, collider = c });
                         break;
                     }
-                    t += gap;
+                    if (gap >= lastGap) break;
+                    float step = t > 0 ? Mathf.Max(gap, gap * (t - lastT) / (lastGap - gap)) : gap;
+                    lastT = t; lastGap = gap; t += step;
                 }
             }
             return hits.ToArray();
