@@ -301,16 +301,20 @@ namespace M2FT
             if(dist>1e-5f)
             {
                 // Sweeping from the previous position catches thin colliders that a fast node
-                // would jump over between steps.
+                // would jump over between steps. Zero-distance hits, which come from already
+                // touching at the start and carry no contact point, are left to the overlap pass.
                 int n=Physics.SphereCastNonAlloc(previous[i],radius,travel/dist,sweepHits,dist,collisionLayers,QueryTriggerInteraction.Ignore);
                 int best=-1; float bestDist=float.PositiveInfinity;
-                for(int h=0;h<n;h++)if(!Ignore(sweepHits[h].collider)&&sweepHits[h].distance<bestDist){best=h;bestDist=sweepHits[h].distance;}
+                for(int h=0;h<n;h++)if(!Ignore(sweepHits[h].collider)&&sweepHits[h].distance>1e-6f&&sweepHits[h].distance<bestDist){best=h;bestDist=sweepHits[h].distance;}
                 if(best>=0){RaycastHit hit=sweepHits[best];Resolve(i,hit.point+hit.normal*(radius+.001f),hit.normal,hit.collider);}
             }
             int count=Physics.OverlapSphereNonAlloc(positions[i],radius,overlaps,collisionLayers,QueryTriggerInteraction.Ignore);
             for(int h=0;h<count;h++)
             {
                 Collider col=overlaps[h];if(Ignore(col))continue;
+                // ClosestPoint only supports box, sphere, capsule and convex mesh colliders, so
+                // other colliders are left to the sweep.
+                if(col is not BoxCollider&&col is not SphereCollider&&col is not CapsuleCollider&&(col is not MeshCollider meshCollider||!meshCollider.convex))continue;
                 Vector3 closest=col.ClosestPoint(positions[i]);
                 Vector3 normal=positions[i]-closest;
                 // When the node is inside the collider ClosestPoint returns the node itself, so
