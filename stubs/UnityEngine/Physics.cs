@@ -175,8 +175,9 @@ namespace UnityEngine
 
         /// <summary>Each collider is approached along the path until they touch. The gap to a box or
         /// sphere is convex along the path, so neither the gap nor the secant through the last two gaps
-        /// steps past the first touch, and a gap that stops shrinking never shrinks again. Colliders
-        /// that the sphere overlaps at the start are not reported.</summary>
+        /// steps past the first touch, and a gap that stops shrinking never shrinks again. A collider
+        /// that the sphere overlaps at the start is reported as the engine does: distance zero, point
+        /// zero, normal against the cast.</summary>
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
@@ -184,7 +185,11 @@ namespace UnityEngine
             foreach (var c in Candidates(layerMask, triggers))
             {
                 float t = 0, lastT = 0, lastGap = float.PositiveInfinity;
-                if ((c.ClosestPoint(origin) - origin).magnitude <= radius) continue;
+                if ((c.ClosestPoint(origin) - origin).magnitude <= radius)
+                {
+                    hits.Add(new RaycastHit { point = Vector3.zero, normal = -direction, distance = 0, collider = c });
+                    continue;
+                }
                 while (t <= maxDistance)
                 {
                     var centre = origin + direction * t;
