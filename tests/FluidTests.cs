@@ -140,7 +140,7 @@ public class FluidTests
         agent.layer = 8;
         var drop = Drop(world, Vector3.zero, new Vector3(0, 0, 3));
         EngineLoop.Run(.5f);
-        Assert.True(Is(drop, "agentCoating") && Is(drop, "attached") && !Is(drop, "pooled"));
+        Assert.True(Is(drop, "adhesionCoating") && Is(drop, "attached") && !Is(drop, "pooled"));
         Assert.InRange(Rig.Get<int>(drop, "coatCount"), 2, 9);
     }
 

@@ -19,7 +19,7 @@ public sealed class FluidWorld : MonoBehaviour {
     public float ActualSurfaceResolution { get; private set; }
     public double SurfaceBuildMilliseconds => surfaceBuilder.LastBuildMilliseconds;
     readonly FluidSurface surfaceBuilder=new(); readonly List<FluidSurface.Particle> surfaceParticles=new(); float adaptiveResolution=0, stableFilmResolution=0; int surfaceHeadroomFrames=0;
-    sealed class Drop{public bool active,burning,attached,splash,pooled,agentCoating; public Vector3[] coatPoints,coatNormals; public int coatCount; public Vector3 p,v,localPoint,normal,emissionDirection,visualPosition,visualVelocity; public bool visualValid; public Transform surface; public Collider surfaceCollider; public FluidBurnTarget burnTarget; public float age,life,size,seed,renderedRadius;}
+    sealed class Drop{public bool active,burning,attached,splash,pooled,adhesionCoating; public Vector3[] coatPoints,coatNormals; public int coatCount; public Vector3 p,v,localPoint,normal,emissionDirection,visualPosition,visualVelocity; public bool visualValid; public Transform surface; public Collider surfaceCollider; public FluidBurnTarget burnTarget; public float age,life,size,seed,renderedRadius;}
     Drop[] drops;Vector3[] accelerations;int[] next;readonly Dictionary<Cell,int>grid=new();int cursor,activeCount;
     public int ActiveCount=>activeCount;Mesh liquidMesh;readonly List<Vector3> vertices=new(),normals=new();readonly List<Vector2> uvs=new();readonly List<int> indices=new();readonly Collider[] overlaps=new Collider[32];readonly RaycastHit[] sweepHits=new RaycastHit[32];
     static readonly Vector3[] axes={Vector3.up,Vector3.right,Vector3.forward,Vector3.left,Vector3.back,Vector3.down};
@@ -35,7 +35,7 @@ public sealed class FluidWorld : MonoBehaviour {
     public bool Emit(Vector3 position,Vector3 velocity,bool burning,Vector3 direction){if(drops==null||!isActiveAndEnabled)return false;
         // Slots are searched round-robin from the cursor, so reuse spreads over the pool. When
         // every slot is active the emission is refused and false is returned.
-        for(int i=0;i<drops.Length;i++){int idx=(cursor+i)%drops.Length;if(drops[idx].active)continue;var d=drops[idx];d.active=true;d.p=position;d.v=velocity;d.age=0;d.life=Mathf.Max(.1f,burning?burnDuration:lifetime);d.burning=burning;d.attached=false;d.pooled=false;d.agentCoating=false;d.coatCount=0;d.surface=null;d.splash=false;d.size=1;d.seed=Random.value*100;d.renderedRadius=0;d.visualValid=false;d.visualVelocity=velocity;d.emissionDirection=direction.sqrMagnitude>1e-6f?direction.normalized:Vector3.forward;d.burnTarget=null;d.surfaceCollider=null;cursor=(idx+1)%drops.Length;return true;}
+        for(int i=0;i<drops.Length;i++){int idx=(cursor+i)%drops.Length;if(drops[idx].active)continue;var d=drops[idx];d.active=true;d.p=position;d.v=velocity;d.age=0;d.life=Mathf.Max(.1f,burning?burnDuration:lifetime);d.burning=burning;d.attached=false;d.pooled=false;d.adhesionCoating=false;d.coatCount=0;d.surface=null;d.splash=false;d.size=1;d.seed=Random.value*100;d.renderedRadius=0;d.visualValid=false;d.visualVelocity=velocity;d.emissionDirection=direction.sqrMagnitude>1e-6f?direction.normalized:Vector3.forward;d.burnTarget=null;d.surfaceCollider=null;cursor=(idx+1)%drops.Length;return true;}
         return false;}
     public void Clear(){stableFilmResolution=0f;if(drops!=null)foreach(var d in drops)d.active=false;activeCount=0;if(liquidMesh!=null)liquidMesh.Clear();if(burningVisual!=null)burningVisual.Clear();}
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class FluidWorld : MonoBehaviour {
         // Accelerations are zeroed for every slot, including inactive ones, because the force loop
         // writes into accelerations[j] for any neighbour. An attached drop dies when its transform
         // is gone. If its collider becomes ignored, it detaches and falls freely again.
-        grid.Clear();for(int i=0;i<drops.Length;i++){var d=drops[i];ref var acc=ref accelerations[i];acc=Vector3.zero;if(!d.active)continue;d.age+=dt;if(d.age>=d.life){d.active=false;continue;}if(d.attached){if(d.surface==null)d.active=false;else if(IsIgnored(d.surfaceCollider)){d.attached=false;d.pooled=false;d.agentCoating=false;d.coatCount=0;d.surface=null;d.surfaceCollider=null;d.burnTarget=null;}else d.p=d.surface.TransformPoint(d.localPoint);if(!d.active||d.attached)continue;}
+        grid.Clear();for(int i=0;i<drops.Length;i++){var d=drops[i];ref var acc=ref accelerations[i];acc=Vector3.zero;if(!d.active)continue;d.age+=dt;if(d.age>=d.life){d.active=false;continue;}if(d.attached){if(d.surface==null)d.active=false;else if(IsIgnored(d.surfaceCollider)){d.attached=false;d.pooled=false;d.adhesionCoating=false;d.coatCount=0;d.surface=null;d.surfaceCollider=null;d.burnTarget=null;}else d.p=d.surface.TransformPoint(d.localPoint);if(!d.active||d.attached)continue;}
             // Builds a linked list per cell: grid holds the newest index and next[i] chains to the
             // previous head, or -1. Attached drops are left out, so they never take part in
             // neighbour forces.
@@ -88,7 +88,7 @@ public sealed class FluidWorld : MonoBehaviour {
             // Coating takes priority over pooling on selected layers. A stuck drop stores its
             // point and normal in the collider's local space, so it follows the object when it
             // moves.
-            d.pooled=ground&&!selectedLayer;d.agentCoating=selectedLayer;if(ground||selectedLayer)d.p=point+normal*.001f;d.attached=true;d.surface=col.transform;d.localPoint=col.transform.InverseTransformPoint(d.p);d.surfaceCollider=col;d.normal=col.transform.InverseTransformDirection(normal);d.v=hitVelocity;if(selectedLayer)CacheAgentCoating(d,col,point,normal);}
+            d.pooled=ground&&!selectedLayer;d.adhesionCoating=selectedLayer;if(ground||selectedLayer)d.p=point+normal*.001f;d.attached=true;d.surface=col.transform;d.localPoint=col.transform.InverseTransformPoint(d.p);d.surfaceCollider=col;d.normal=col.transform.InverseTransformDirection(normal);d.v=hitVelocity;if(selectedLayer)CacheAdhesionCoating(d,col,point,normal);}
         // The impulse is the change in the drop's velocity times its mass, capped at .5 so that
         // many drops cannot fling light bodies. Each drop splashes at most once. Children are
         // found at cursor-1 because Emit advances the cursor just past the slot it filled.
@@ -102,7 +102,7 @@ public sealed class FluidWorld : MonoBehaviour {
         }
         return false;
     }
-    void CacheAgentCoating(Drop d,Collider col,Vector3 point,Vector3 normal){
+    void CacheAdhesionCoating(Drop d,Collider col,Vector3 point,Vector3 normal){
         // Nine slots: the contact point plus up to eight ring samples.
         if(d.coatPoints==null){d.coatPoints=new Vector3[9];d.coatNormals=new Vector3[9];}
         d.coatCount=1;d.coatPoints[0]=d.localPoint;d.coatNormals[0]=d.normal;
@@ -147,7 +147,7 @@ public sealed class FluidWorld : MonoBehaviour {
             // floor tied to the surface grid spacing, so the merged surface does not lose them.
             if(d.attached&&d.surface!=null){rot=Quaternion.FromToRotation(Vector3.up,d.surface.TransformDirection(d.normal));scale=new Vector3(r*1.8f,r*.4f,r*1.8f);if(d.pooled){rot*=Quaternion.AngleAxis(d.seed*137.5f,Vector3.up);float stableAnchor=radius*stableFilmResolution;float puddleHeight=Mathf.Max(radius*d.size*Mathf.Clamp(puddleThickness,.1f,.5f),stableAnchor*1.35f);float puddlePatch=Mathf.Max(r*Mathf.Clamp(puddleSpread,2,8),radius*d.size*2);float variation=.7f+Mathf.Repeat(d.seed*.618f,.6f);scale=new Vector3(puddlePatch*variation,puddleHeight,puddlePatch/variation);}}
             if(mergedSurface){
-                if(d.agentCoating&&d.surface!=null){
+                if(d.adhesionCoating&&d.surface!=null){
                     float stableAnchor=radius*stableFilmResolution;float film=Mathf.Max(radius*d.size*.18f,stableAnchor*1.35f);float patch=Mathf.Max(r*Mathf.Clamp(adhesionSpread,1,5)*.9f,radius*d.size*1.5f);
                     for(int i=0;i<d.coatCount;i++)surfaceParticles.Add(new FluidSurface.Particle{position=d.surface.TransformPoint(d.coatPoints[i])+d.surface.TransformDirection(d.coatNormals[i])*Mathf.Max(0,filmSurfaceOffset),rotation=Quaternion.FromToRotation(Vector3.up,d.surface.TransformDirection(d.coatNormals[i])),scale=new Vector3(patch,film,patch)});
                 }else if(r>.001f){surfaceParticles.Add(new FluidSurface.Particle{position=d.p+(d.attached?rot*Vector3.up*Mathf.Max(0,filmSurfaceOffset):Vector3.zero),rotation=rot,scale=d.pooled?scale:(d.attached?new Vector3(r*3,Mathf.Max(r*.65f,radius*surfaceResolution),r*3):new Vector3(r*2.5f,r*2.5f,Mathf.Max(renderedRadius*2.5f,Mathf.Min(renderedRadius*2.5f*Mathf.Clamp(streamStretch,1,4),d.v.magnitude*Time.fixedDeltaTime*.95f))))});if(d.pooled)surfaceParticles.Add(new FluidSurface.Particle{position=d.p+rot*Vector3.up*Mathf.Max(0,filmSurfaceOffset)+rot*new Vector3(scale.x*.65f,0,scale.z*(Mathf.Repeat(d.seed,1)-.5f)),rotation=rot,scale=new Vector3(scale.x*.65f,scale.y,scale.z*.7f)});}
