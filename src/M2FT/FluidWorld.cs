@@ -71,7 +71,7 @@ public sealed class FluidWorld : MonoBehaviour {
                     // so other colliders are skipped. When the centre lies inside the collider,
                     // ClosestPoint returns the centre itself. The normal is then taken from the
                     // bounds centre, and the drop is pushed out along it.
-                    if(col is not BoxCollider&&col is not SphereCollider&&col is not CapsuleCollider&&(col is not MeshCollider meshCollider||!meshCollider.convex))continue;var point=col.ClosestPoint(d.p);var diff=d.p-point;float droplet=radius*d.size*Growth(d.age);if(diff.sqrMagnitude>(droplet+.002f)*(droplet+.002f))continue;if(diff.sqrMagnitude<1e-6f){diff=d.p-col.bounds.center;if(diff.sqrMagnitude<1e-6f)diff=Vector3.up;point=col.ClosestPoint(col.bounds.center+diff.normalized*(col.bounds.extents.magnitude+radius));}Vector3 n2=diff.normalized;d.p=point+n2*(radius*d.size*Growth(d.age)+.002f);Contact(d,col,point,n2,dt);if(d.attached)break;}}
+                    if(col is not BoxCollider&&col is not SphereCollider&&col is not CapsuleCollider&&(col is not MeshCollider meshCollider||!meshCollider.convex))continue;var point=col.ClosestPoint(d.p);var diff=d.p-point;float droplet=radius*d.size*Growth(d.age);if(diff.sqrMagnitude>(droplet+.002f)*(droplet+.002f))continue;if(diff.sqrMagnitude<1e-6f){diff=d.p-col.bounds.center;if(diff.sqrMagnitude<1e-6f)diff=Vector3.up;point=col.ClosestPoint(col.bounds.center+diff.normalized*(col.bounds.extents.magnitude+radius));}Vector3 normal=diff.normalized;d.p=point+normal*(radius*d.size*Growth(d.age)+.002f);Contact(d,col,point,normal,dt);if(d.attached)break;}}
         }
     }
     /// <summary>
