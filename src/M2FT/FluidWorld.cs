@@ -48,7 +48,7 @@ public sealed class FluidWorld : MonoBehaviour {
         // Accelerations are zeroed for every slot, including inactive ones, because the force loop
         // writes into accelerations[j] for any neighbour. An attached drop dies when its transform
         // is gone. If its collider becomes ignored, it detaches and falls freely again.
-        grid.Clear();for(int i=0;i<drops.Length;i++){var d=drops[i];ref var acc=ref accelerations[i];acc=Vector3.zero;if(!d.active)continue;d.age+=dt;if(d.age>=d.life){d.active=false;continue;}if(d.attached){if(d.surface==null)d.active=false;else if(IsIgnored(d.surfaceCollider)){d.attached=false;d.pooled=false;d.adhesionCoating=false;d.coatCount=0;d.surface=null;d.surfaceCollider=null;d.burnTarget=null;}else d.p=d.surface.TransformPoint(d.localPoint);if(!d.active||d.attached)continue;}
+        grid.Clear();for(int i=0;i<drops.Length;i++){var d=drops[i];accelerations[i]=Vector3.zero;if(!d.active)continue;d.age+=dt;if(d.age>=d.life){d.active=false;continue;}if(d.attached){if(d.surface==null)d.active=false;else if(IsIgnored(d.surfaceCollider)){d.attached=false;d.pooled=false;d.adhesionCoating=false;d.coatCount=0;d.surface=null;d.surfaceCollider=null;d.burnTarget=null;}else d.p=d.surface.TransformPoint(d.localPoint);if(!d.active||d.attached)continue;}
             // Builds a linked list per cell: grid holds the newest index and next[i] chains to the
             // previous head, or -1. Attached drops are left out, so they never take part in
             // neighbour forces.
