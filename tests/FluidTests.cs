@@ -136,8 +136,8 @@ public class FluidTests
     {
         var world = World();
         world.adhesionLayers = 1 << 8;
-        var agent = Rig.Box("agent", null, new Vector3(0, 0, 1), new Vector3(.1f, .1f, .2f));
-        agent.layer = 8;
+        var coated = Rig.Box("coated", null, new Vector3(0, 0, 1), new Vector3(.1f, .1f, .2f));
+        coated.layer = 8;
         var drop = Drop(world, Vector3.zero, new Vector3(0, 0, 3));
         EngineLoop.Run(.5f);
         Assert.True(Is(drop, "adhesionCoating") && Is(drop, "attached") && !Is(drop, "pooled"));
